@@ -159,8 +159,6 @@ namespace DebugService
 
         void ReadData(Object sender)
         {
-            // This is never reset between cycles, so once any package has succeeded, later cycles
-            // can raise OnUpdateValue even if every read in them failed.
             bool needUpdateValue = false;
             DataReader thisReader = sender as DataReader;
             while (true)
@@ -183,6 +181,7 @@ namespace DebugService
                         DebugServiceGlobal.DebugOutput(strMsg);
                         break;
                     }
+                    needUpdateValue = false;
                     UsbCommand sendCmd = null;
                     DebugServiceGlobal.DebugOutput(Name + ":Read data package count:" + thisReader.ReadDataCommandList.Count);
                     for (int i = 0; i < thisReader.ReadDataCommandList.Count; i++)
