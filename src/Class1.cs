@@ -1,15 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
-using System.Drawing;
-using System.Drawing.Text;
-using System.Linq;
-using System.Runtime.CompilerServices;
-using System.Runtime.ExceptionServices;
-using System.Runtime.ConstrainedExecution;
-using System.Security.Permissions;
 using System.Threading;
-using System.Timers;
 using System.Windows.Forms;
 
 namespace DebugService
