@@ -567,8 +567,8 @@ namespace DebugService
             }
             catch (Exception e)
             {
-                String strMsg1 = String.Format("数据:{0} 发送失败,原因:{1} " + e.StackTrace, Description, e.Message);
-                DebugServiceGlobal.ErrorOutput(strMsg + ":" + strMsg1);
+                String warnMsg = String.Format("数据:{0} 发送失败,原因:{1} " + e.StackTrace, Description, e.Message);
+                DebugServiceGlobal.ErrorOutput(strMsg + ":" + warnMsg);
                 throw new Exception(String.Format("数据:{0} 发送失败,原因:{1} ", Description, e.Message));
             }
             finally
@@ -599,8 +599,8 @@ namespace DebugService
             }
             catch (Exception e)
             {
-                String strMsg1 = String.Format("数据:{0} 发送失败,原因:{1} " + e.StackTrace, Description, e.Message);
-                DebugServiceGlobal.ErrorOutput(strMsg + ":" + strMsg1);
+                String warnMsg = String.Format("数据:{0} 发送失败,原因:{1} " + e.StackTrace, Description, e.Message);
+                DebugServiceGlobal.ErrorOutput(strMsg + ":" + warnMsg);
                 throw new Exception(String.Format("数据:{0} 发送失败,原因:{1} ", Description, e.Message));
             }
             finally
@@ -630,8 +630,8 @@ namespace DebugService
             }
             catch (Exception e)
             {
-                String strMsg1 = String.Format("数据:{0} 发送失败,原因:{1} " + e.StackTrace, Description, e.Message);
-                DebugServiceGlobal.ErrorOutput(strMsg + ":" + strMsg1);
+                String warnMsg = String.Format("数据:{0} 发送失败,原因:{1} " + e.StackTrace, Description, e.Message);
+                DebugServiceGlobal.ErrorOutput(strMsg + ":" + warnMsg);
                 throw new Exception(String.Format("数据:{0} 发送失败,原因:{1} ", Description, e.Message));
             }
             finally
