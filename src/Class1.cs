@@ -220,7 +220,7 @@ namespace DebugService
                             // resumes at entry k. With i = 2 and entries 2 and 4 matching but
                             // entry 6 not, k ends at 6, i is set to 5, and the next read is entry
                             // 6.
-                            i = k = k - 1;
+                            i = k - 1;
                             DebugServiceGlobal.DebugOutput(Name + ":Skip to next package " + i);
                         }
                     }
